@@ -49,7 +49,7 @@ namespace hs_client_quad_upnp
         internal bool myStopped = false;
         internal bool myRescanRequired = false;
 
-        public PLAY_STATE playState = PLAY_STATE.stopped;
+        public PLAY_STATE playState = PLAY_STATE.psStopped;
         public bool isShuffle = false;
         internal bool myUsePlaylist = false;
         public bool myContainerModeError = false;
@@ -545,7 +545,7 @@ namespace hs_client_quad_upnp
                     // back to the current song.
                     if (myInfoFromURL)
                     {
-                        if (playState == PLAY_STATE.stopped)
+                        if (playState == PLAY_STATE.psStopped)
                         {
                             myOnSongChange.Invoke("", "", "", "", -1);
                             myInfoFromURL = false;
@@ -564,7 +564,7 @@ namespace hs_client_quad_upnp
                                 myOnSongChange.Invoke(CTranslate.translate("#scanning"), "", "", "", -1);
                             else
                             {
-                                if (playState != PLAY_STATE.stopped)
+                                if (playState != PLAY_STATE.psStopped)
                                     myOnSongChange.Invoke("", "", "", "", -1);
                                 // When no song is present, a container-mode error is shown after
                                 // the empty update, so the error message is what stays on the
@@ -581,7 +581,7 @@ namespace hs_client_quad_upnp
                                     myOnSongChange.Invoke(((MediaItem)myPlayingSong).Artist, ((MediaItem)myPlayingSong).Album, ((MediaItem)myPlayingSong).Title, "", -1);
                                 else
                                 {
-                                    if (playState == PLAY_STATE.stopped)
+                                    if (playState == PLAY_STATE.psStopped)
                                         myOnSongChange.Invoke(CTranslate.translate("#playing stopped"), "", myPlayingSong.Title, "", -1);
                                     else
                                         myOnSongChange.Invoke(CTranslate.translate("#playing container"), getTrackInfo(), myPlayingSong.Title, "", -1);
@@ -589,7 +589,7 @@ namespace hs_client_quad_upnp
                             }
                             else
                             {
-                                if (playState == PLAY_STATE.stopped)
+                                if (playState == PLAY_STATE.psStopped)
                                     myOnSongChange.Invoke(CTranslate.translate("#playlist stopped"), "", "", "", -1);
                                 else
                                     myOnSongChange.Invoke(((MediaItem)myPlayingSong).Artist, ((MediaItem)myPlayingSong).Album, ((MediaItem)myPlayingSong).Title, "", playList.getAktPos());

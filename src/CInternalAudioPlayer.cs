@@ -11,8 +11,6 @@ using System.Windows.Automation.Provider;
 using System.Windows.Controls.Primitives;
 using System.Windows.Controls;
 using QC.Common;
-using hs_client_framework.gui_elements.alert;
-using hs_client_framework.gui_elements;
 using System.Windows.Threading;
 using System.Threading;
 

@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using System.Xml;
 using System.IO;
 using hs_client_framework;
-using HomeServer.EDS;
 using hs_client_framework.UI;
 using System.ComponentModel;
 
