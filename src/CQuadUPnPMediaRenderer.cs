@@ -763,6 +763,31 @@ namespace hs_client_quad_upnp
                     myIcoSkipForward = CButton.create(dataIcoSkipForward, myDisplay, onClickSkipForward);
                 }
 
+                if (myIcoShuffleOn == null)
+                {
+                    myIcoShuffleOn = CButton.create(dataIcoShuffleOn, myDisplay, onClickShuffle);
+                }
+
+                if (myIcoShuffleOff == null)
+                {
+                    myIcoShuffleOff = CButton.create(dataIcoShuffleOff, myDisplay, onClickShuffle);
+                }
+
+                if (myIcoRepeatAll == null)
+                {
+                    myIcoRepeatAll = CButton.create(dataIcoRepeatAll, myDisplay, onClickRepeat);
+                }
+
+                if (myIcoRepeatOff == null)
+                {
+                    myIcoRepeatOff = CButton.create(dataIcoRepeatOff, myDisplay, onClickRepeat);
+                }
+
+                if (myIcoRepeatOne == null)
+                {
+                    myIcoRepeatOne = CButton.create(dataIcoRepeatOne, myDisplay, onClickRepeat);
+                }
+
                 if (myIcoMuteOn == null)
                 {
                     myIcoMuteOn = CButton.create(dataIcoMuteOn, myDisplay, onClickMute);
@@ -938,6 +963,41 @@ namespace hs_client_quad_upnp
                     myIcoSkipForward.clear();
                     myDisplay.Children.Remove(myIcoSkipForward);
                     myIcoSkipForward = null;
+                }
+
+                if (myIcoShuffleOn != null)
+                {
+                    myIcoShuffleOn.clear();
+                    myDisplay.Children.Remove(myIcoShuffleOn);
+                    myIcoShuffleOn = null;
+                }
+
+                if (myIcoShuffleOff != null)
+                {
+                    myIcoShuffleOff.clear();
+                    myDisplay.Children.Remove(myIcoShuffleOff);
+                    myIcoShuffleOff = null;
+                }
+
+                if (myIcoRepeatAll != null)
+                {
+                    myIcoRepeatAll.clear();
+                    myDisplay.Children.Remove(myIcoRepeatAll);
+                    myIcoRepeatAll = null;
+                }
+
+                if (myIcoRepeatOff != null)
+                {
+                    myIcoRepeatOff.clear();
+                    myDisplay.Children.Remove(myIcoRepeatOff);
+                    myIcoRepeatOff = null;
+                }
+
+                if (myIcoRepeatOne != null)
+                {
+                    myIcoRepeatOne.clear();
+                    myDisplay.Children.Remove(myIcoRepeatOne);
+                    myIcoRepeatOne = null;
                 }
 
                 if (myTextTitle != null)
@@ -1299,11 +1359,10 @@ namespace hs_client_quad_upnp
             {
                 try
                 {
-                    // The click index is used directly against myAudioPlayerList, but the overview
-                    // list is built by getPlayerList, which skips players that are not Enabled.
-                    // Once any player is filtered out, the displayed rows and this index no longer
-                    // line up. An index past the end throws, and the catch below only logs it.
-                    myAktAudioPlayer = myAudioPlayerList[_clickLine].UDN;
+                    // The overview list is built by getPlayerList, which skips players that are
+                    // not Enabled, so the clicked row indexes the enabled players. An index past
+                    // the end throws, and the catch below only logs it.
+                    myAktAudioPlayer = myAudioPlayerList.FindAll(_ap => _ap.Enabled(myDeviceList))[_clickLine].UDN;
                     setAktAudioPlayer();
                 }
                 catch (Exception _e)
@@ -1745,6 +1804,8 @@ namespace hs_client_quad_upnp
                 if (audioPlayer != null)
                 {
                     audioPlayer.registerOnStateChange(null);
+                    audioPlayer.registerOnShuffleChange(null);
+                    audioPlayer.registerOnRepeatChange(null);
                     audioPlayer.registerOnSongChange(null);
                     audioPlayer.registerOnMuteChange(null);
                     audioPlayer.registerOnVolumeChange(null);
@@ -1761,6 +1822,8 @@ namespace hs_client_quad_upnp
                     onCoverChange("");
 
                     audioPlayer.registerOnStateChange(onStateChange);
+                    audioPlayer.registerOnShuffleChange(onShuffleChange);
+                    audioPlayer.registerOnRepeatChange(onRepeatChange);
                     audioPlayer.registerOnSongChange(onSongChange);
                     audioPlayer.registerOnMuteChange(onMuteChange);
                     audioPlayer.registerOnVolumeChange(onVolumeChange);

@@ -226,7 +226,7 @@ namespace hs_client_quad_upnp
         public void onProjectData(byte[] _data)
         {}
         /// <summary>
-        /// Loads saved playlists; null or empty data leaves the current playlists unchanged, and
+        /// Loads saved playlists and device settings; null or empty data leaves them unchanged, and
         /// the list is redrawn afterwards in either case unless config mode is on.
         /// </summary>
         public void onUserDefData(byte[] _data)
@@ -253,6 +253,9 @@ namespace hs_client_quad_upnp
                                 {
                                     case "playlists":
                                         playlists.readXML(reader);
+                                        break;
+                                    case "devicelist":
+                                        CQuadUPnPMediaRenderer.myDeviceList.ReadXML(reader);
                                         break;
                                 }
                             }
@@ -334,8 +337,8 @@ namespace hs_client_quad_upnp
 
             // Add and remove handlers are hooked only after the first search, so servers found
             // earlier are appended once here and later ones through onAddServer.
-            myControlPoint.myOnRendererAdd = new DelegateOnDeviceAdd(onAddServer);
-            myControlPoint.myOnRendererRemove = new DelegateOnDeviceRemove(onRemoveServer);
+            myControlPoint.myOnServerAdd = new DelegateOnDeviceAdd(onAddServer);
+            myControlPoint.myOnServerRemove = new DelegateOnDeviceRemove(onRemoveServer);
 
             CQuadEnvironment._item.mainCanvas.Dispatcher.Invoke(DispatcherPriority.Normal,
                 new DelegateShowTreeList(doShowTreeList));

@@ -248,8 +248,8 @@ namespace hs_client_quad_upnp
 
 		private void UpdateDeviceList()
 		{
-                        // Each show appends to myDeviceList and never clears it, so calling show
-                        // again adds the same positions a second time.
+                        // Each show starts the list afresh from UPnPDeviceList.
+                        myDeviceList.Clear();
                         for (int i = 0; i < UPnPDeviceList.Count(); i++)
                         {
                             // Renderer mode keeps renderers only and server mode keeps servers
