@@ -3,6 +3,8 @@ using System.IO;
 using UPnPDevice;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace hs_client_quad_upnp.Tests
 {
     /// <summary>
@@ -53,6 +55,40 @@ namespace hs_client_quad_upnp.Tests
                 file.Save();
             }
         }
+
+        /// <summary>
+        /// The stand-in's server and renderer, found once by the blocking searches.
+        /// </summary>
+        public UPnPMediaServer Server
+        {
+            get
+            {
+                if (myServer == null)
+                {
+                    UPnPControlPoint cp = new UPnPControlPoint();
+                    cp.FindServer();
+                    myServer = cp.GetServerByUDN(Host.ServerUDN);
+                }
+                return myServer;
+            }
+        }
+
+        public UPnPMediaRenderer Renderer
+        {
+            get
+            {
+                if (myRenderer == null)
+                {
+                    UPnPControlPoint cp = new UPnPControlPoint();
+                    cp.FindRenderer();
+                    myRenderer = cp.myRendererList.Find(r => r.UDN == Host.RendererUDN);
+                }
+                return myRenderer;
+            }
+        }
+
+        private UPnPMediaServer myServer;
+        private UPnPMediaRenderer myRenderer;
 
         public void Dispose()
         {
