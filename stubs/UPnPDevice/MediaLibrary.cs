@@ -256,7 +256,7 @@ namespace UPnPDevice
                 bool album = _node.Children.Count > 0 && _node.Children.All(c => !c.IsDir);
                 return "<container id=\"" + _node.Id + "\" parentID=\"" + _node.ParentId + "\" childCount=\"" + _node.Children.Count
                     + "\" restricted=\"1\" searchable=\"1\">" + title
-                    + "<upnp:class>" + (album ? "object.container.album.musicAlbum" : "object.container.storageFolder") + "</upnp:class>"
+                    + "<upnp:class>" + (album ? "object.container.album.musicAlbum" : "object.container") + "</upnp:class>"
                     + "<res protocolInfo=\"http-get:*:audio/x-mpegurl:*\">" + MediaURL(_node) + "</res></container>";
             }
             TimeSpan d = _node.Duration;
