@@ -141,7 +141,7 @@ namespace UPNPLib
         public string SerialNumber { get { return Text(myElement, "serialNumber"); } }
         public string Description { get { return Text(myElement, "modelDescription"); } }
         public string PresentationURL { get { return Text(myElement, "presentationURL"); } }
-        public IUPnPServices Services { get { return new ServiceCollection(myServices); } }
+        public IUPnPServices Services { get { return new Collection(myServices); } }
 
         public string GetDocumentURL()
         {

@@ -19,12 +19,10 @@ namespace UPNPLib
 
     public interface IUPnPDevices : IEnumerable
     {
-        int Count { get; }
     }
 
     public interface IUPnPServices : IEnumerable
     {
-        int Count { get; }
     }
 
     public interface IUPnPDevice
@@ -72,7 +70,7 @@ namespace UPNPLib
         /// </summary>
         public IUPnPDevices FindByType(string bstrTypeURI, int dwFlags)
         {
-            return new DeviceCollection(Ssdp.Search(bstrTypeURI, false));
+            return new Collection(Ssdp.Search(bstrTypeURI, false));
         }
 
         /// <summary>
@@ -128,43 +126,21 @@ namespace UPNPLib
         }
     }
 
-    internal class DeviceCollection : IUPnPDevices
+    /// <summary>
+    /// The devices a search found, or the services of a device.
+    /// </summary>
+    internal class Collection : IUPnPDevices, IUPnPServices
     {
-        private List<UPnPDevice> myDevices;
+        private IEnumerable myItems;
 
-        public DeviceCollection(List<UPnPDevice> _devices)
+        public Collection(IEnumerable _items)
         {
-            myDevices = _devices;
-        }
-
-        public int Count
-        {
-            get { return myDevices.Count; }
+            myItems = _items;
         }
 
         public IEnumerator GetEnumerator()
         {
-            return myDevices.GetEnumerator();
-        }
-    }
-
-    internal class ServiceCollection : IUPnPServices
-    {
-        private List<UPnPService> myServices;
-
-        public ServiceCollection(List<UPnPService> _services)
-        {
-            myServices = _services;
-        }
-
-        public int Count
-        {
-            get { return myServices.Count; }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return myServices.GetEnumerator();
+            return myItems.GetEnumerator();
         }
     }
 }

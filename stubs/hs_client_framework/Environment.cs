@@ -153,14 +153,9 @@ namespace Selsatia.Common.L10N
         void Localize();
     }
 
+    /// <summary>Sent to the quads when the client's language changes.</summary>
     public class CultureEventArgs : EventArgs
     {
-        public CultureInfo Culture;
-
-        public CultureEventArgs(CultureInfo _culture)
-        {
-            Culture = _culture;
-        }
     }
 }
 
