@@ -57,8 +57,8 @@ namespace hs_client_framework
             myOnLine = _onLine;
             myOnAction = _onAction;
             myBackLine = _backLine;
-            myTopLine = Math.Max(0, Math.Min(_topLine, Math.Max(0, myData.Count - 1)));
-            draw();
+            myTopLine = 0;
+            scroll(_topLine);
         }
 
         public void clear(Canvas _canvas)
@@ -114,6 +114,7 @@ namespace hs_client_framework
             }
         }
 
+        /// <summary>Moves the top line; it stops where the last page is full.</summary>
         private void scroll(int _lines)
         {
             myTopLine = Math.Max(0, Math.Min(myTopLine + _lines, Math.Max(0, myData.Count - pageSize())));
