@@ -47,16 +47,16 @@ namespace UPnPDevice
         private Dictionary<string, MediaNode> myNodes = new Dictionary<string, MediaNode>();
         private string myBaseURL;
 
-        public MediaNode Root;
+        private MediaNode myRoot;
 
         /// <summary>Reads the folder once; ids follow the sorted walk, so they stay the same for the
         /// same folder.</summary>
         public MediaLibrary(string _folder, string _baseURL)
         {
             myBaseURL = _baseURL;
-            Root = new MediaNode { Id = "0", ParentId = "-1", Path = _folder, IsDir = true, Title = System.IO.Path.GetFileName(_folder.TrimEnd('/', '\\')) };
-            myNodes["0"] = Root;
-            Walk(Root);
+            myRoot = new MediaNode { Id = "0", ParentId = "-1", Path = _folder, IsDir = true, Title = System.IO.Path.GetFileName(_folder.TrimEnd('/', '\\')) };
+            myNodes["0"] = myRoot;
+            Walk(myRoot);
         }
 
         private void Walk(MediaNode _dir)
