@@ -600,7 +600,7 @@ namespace hs_client_quad_upnp
                                 {
                                     try
                                     {
-                                        myDeviceList.ReadXML(reader);
+                                        myDeviceList.ReadXML(reader, DEVICE_TYPE.dtRenderer);
                                     }
                                     catch (Exception _e)
                                     {

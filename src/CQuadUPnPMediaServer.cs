@@ -255,7 +255,7 @@ namespace hs_client_quad_upnp
                                         playlists.readXML(reader);
                                         break;
                                     case "devicelist":
-                                        CQuadUPnPMediaRenderer.myDeviceList.ReadXML(reader);
+                                        CQuadUPnPMediaRenderer.myDeviceList.ReadXML(reader, DEVICE_TYPE.dtServer);
                                         break;
                                 }
                             }
@@ -287,7 +287,7 @@ namespace hs_client_quad_upnp
 
                 writer.WriteStartElement("devicelist");
                 // The device list is a static shared with the renderer view, so this save also
-                // stores settings made from there.
+                // holds the renderers; reading it back takes only the servers.
                 CQuadUPnPMediaRenderer.myDeviceList.WriteXML(writer);
                 writer.WriteEndElement();
 
@@ -433,9 +433,10 @@ namespace hs_client_quad_upnp
                 }
                 switch (myRendererState)
                 {
-                    // In standard mode a list of tracks gets no action button and any other list
-                    // gets the play button.
+                    // In standard mode (and with the player shown) a list of tracks gets no action
+                    // button and any other list gets the play button.
                     case RENDERER_STATE.rsStandard:
+                    case RENDERER_STATE.rsPlayer:
                         if (isPlayable)
                             return null;
                         else
@@ -688,8 +689,7 @@ namespace hs_client_quad_upnp
         private void PrehearFunction(int _clickLine)
         {
             CInternalAudioPlayer player = CQuadUPnPMediaRenderer.GetInternalAudioPlayer();
-            // The casts throw if the clicked line is a container, and song.MediaServer must be
-            // set.
+            // Only track lines come here; song.MediaServer must be set.
             MediaItem song = (MediaItem)audioNav.getMediaObject(_clickLine);
             song = (MediaItem)song.MediaServer.myCDS.BrowseMediaObject(song.ID);
             if (player.myPlayingSong == null || (player.myPlayingSong.ID != song.ID))
@@ -701,14 +701,15 @@ namespace hs_client_quad_upnp
         }
 
         /// <summary>
-        /// Standard mode plays the line at once; playlist mode appends it and tells any listener
-        /// the playlist changed.
+        /// Standard mode (and the player view) plays the line at once; playlist mode appends it and
+        /// tells any listener the playlist changed.
         /// </summary>
         private void PlayerFunction(int _clickLine)
         {
             switch (myRendererState)
             {
                 case RENDERER_STATE.rsStandard:
+                case RENDERER_STATE.rsPlayer:
                     audioNav.playDirect(_clickLine);
                     break;
                 case RENDERER_STATE.rsPlaylist:
@@ -917,7 +918,7 @@ namespace hs_client_quad_upnp
         public void onActionClickCallback(int _topLine, int _clickLine)
         {
             if (_clickLine >= 0)
-                if (myUsePseudo)
+                if (myUsePseudo && audioNav.getMediaObject(_clickLine) is MediaItem)
                     PrehearFunction(_clickLine);
                 else
                     PlayerFunction(_clickLine);

@@ -79,11 +79,12 @@ namespace hs_client_quad_upnp
         #region Reader
         
         /// <summary>
-        /// The reader must be on the parent element; reading stops at its end element. Missing
-        /// attributes become null. A missing or invalid "enabled" gives false, because TryParse
+        /// The reader must be on the parent element; reading stops at its end element. Only entries
+        /// of the given type are taken, as each quad saves the whole list. Missing attributes
+        /// become null. A missing or invalid "enabled" gives false, because TryParse
         /// sets its output to false on failure.
         /// </summary>
-        public void ReadXML(XmlReader _xml)
+        public void ReadXML(XmlReader _xml, DEVICE_TYPE _type)
         {
             // current element is renderer
             bool localEnabled = false;            
@@ -118,7 +119,8 @@ namespace hs_client_quad_upnp
                                 bool.TryParse(_xml.GetAttribute("enabled"),out localEnabled);
                                 ri.Enabled = localEnabled;
                                 ri.DisplayName = _xml.GetAttribute("displayname");                                
-                                Append(ri);
+                                if (ri.Type == _type)
+                                    Append(ri);
                             }
                         }
                     }

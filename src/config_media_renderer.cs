@@ -278,9 +278,8 @@ namespace hs_client_quad_upnp
 
                                 myConfigType = _type;
 				UpdateDeviceList();
-				// This reads the first filtered entry without a count check, so an empty match
-				// throws here and the surrounding catch only logs it.
-				UpdateSelectRenderer( myDeviceList[0] );
+				// With no device of this type the selection is -1, which ConfirmChanges skips.
+				UpdateSelectRenderer( myDeviceList.Count > 0 ? myDeviceList[0] : -1 );
 
 				// The keyboard is focused on the display name field because it is the first field
 				// that can be edited.
@@ -525,6 +524,8 @@ namespace hs_client_quad_upnp
 		private void onDeleteDeviceClick()
 		{
                     int removed = mySelectedRenderer;
+                    if (removed < 0)
+                        return;
                     UPnPDeviceList.Items.RemoveAt(removed);
                     // Removing an entry shifts every later index in UPnPDeviceList down by one, so
                     // list positions above the removed one are decremented to keep pointing at the

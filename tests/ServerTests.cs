@@ -151,6 +151,7 @@ namespace hs_client_quad_upnp.Tests
             devices.Append(myDevice.Renderer, DEVICE_TYPE.dtRenderer);
             devices.Items[0].DisplayName = "Musik";
             devices.Items[0].RoomName = "Keller";
+            devices.Items[0].Enabled = false;
             devices.Items[1].Enabled = false;
 
             MemoryStream mem = new MemoryStream();
@@ -163,15 +164,16 @@ namespace hs_client_quad_upnp.Tests
             CUPnPDeviceList read = new CUPnPDeviceList();
             XmlReader reader = XmlReader.Create(new MemoryStream(mem.ToArray()));
             reader.MoveToContent();
-            read.ReadXML(reader);
+            // The server quad's file holds the renderer too; only the server entry is taken.
+            read.ReadXML(reader, DEVICE_TYPE.dtServer);
             read.Append(server, DEVICE_TYPE.dtServer);
             read.Append(myDevice.Renderer, DEVICE_TYPE.dtRenderer);
 
             Assert.Equal(2, read.Count());
             Assert.Equal("Musik", read.DisplayName(server));
             Assert.Equal("Keller", read.RoomName(server));
-            Assert.True(read.IsEnabled(server));
-            Assert.False(read.IsEnabled(myDevice.Renderer));
+            Assert.False(read.IsEnabled(server));
+            Assert.True(read.IsEnabled(myDevice.Renderer));
             Assert.Equal("#upnp_player", read.RoomName(myDevice.Renderer));
             Assert.Equal(DEVICE_TYPE.dtRenderer, read.Items[1].Type);
             Assert.Equal(server.Description, read.Items[0].Description);

@@ -26,10 +26,16 @@ namespace QuadHost
             string[] designFiles = { "MediaRenderer.xml", "MediaServer.xml" };
             for (int i = 0; i < quads.Length; i++)
             {
+                // As in the client, each quad sits at 0,0 in a frame placed at the quad's position;
+                // the playlist popup centres on that frame.
+                Canvas frame = new Canvas { Width = 640, Height = 800 };
+                Canvas.SetLeft(frame, 640.0 * i);
+                Canvas.SetTop(frame, 0.0);
+                main.Children.Add(frame);
                 Canvas quad = new Canvas { Width = 640, Height = 800, ClipToBounds = true };
-                Canvas.SetLeft(quad, 640.0 * i);
+                Canvas.SetLeft(quad, 0.0);
                 Canvas.SetTop(quad, 0.0);
-                main.Children.Add(quad);
+                frame.Children.Add(quad);
 
                 int id = i + 1;
                 string userDef = CQuadEnvironment._item.userDefFile(id);
