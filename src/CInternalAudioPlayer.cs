@@ -488,6 +488,7 @@ namespace hs_client_quad_upnp
         {
             base.stop();
             myMediaElement.Stop();
+            setPlayState(PLAY_STATE.psStopped);
         }
 
         public override void play()

@@ -481,6 +481,7 @@ namespace hs_client_quad_upnp
         {
             playlists.Append(_pl);
             writeUserDefData();
+            showTreeList();
         }
 
         /// <summary>
@@ -870,9 +871,10 @@ namespace hs_client_quad_upnp
             {
                 try
                 {
-                    // RemoveAt throws on an empty list; the finally block still goes back so
-                    // navigation keeps working.
-                    myHeaderList.RemoveAt(myHeaderList.Count - 1);
+                    // A search adds a level without a header entry, so an entry is removed only
+                    // when there is one.
+                    if (myHeaderList.Count > 0)
+                        myHeaderList.RemoveAt(myHeaderList.Count - 1);
                     updateHeader();
                 }
                 finally
@@ -888,6 +890,7 @@ namespace hs_client_quad_upnp
                 myHeaderList.Clear();
                 updateHeader();
                 audioNav.run(myMediaServer);
+                showTreeList();
             }
             else
             {
@@ -1063,6 +1066,7 @@ namespace hs_client_quad_upnp
                 case CLOSE_MODE.cm_Delete:
                     playlists.Remove(_pl);
                     writeUserDefData();
+                    showTreeList();
                     break;
             }
         }
@@ -1140,15 +1144,15 @@ namespace hs_client_quad_upnp
 
         public void onSetupOk()
         {
-            // On OK the edited copy replaces the shared list, then it is saved and sorted; the
-            // view is not redrawn here.
+            // On OK the edited copy replaces the shared list, then it is saved and sorted, and the
+            // view goes back to the server overview.
             CQuadUPnPMediaRenderer.myDeviceList = CUPnPDeviceList.Copy(popupConfig.UPnPDeviceList);
             popupConfig.hide();
             CTastatur._item.hide();
 
             writeUserDefData();
             CQuadUPnPMediaRenderer.myDeviceList.Items.Sort();
-            myMediaServer = null;
+            onSelectListClick();
         }
 
         public void onSetupAbort()
