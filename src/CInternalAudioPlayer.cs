@@ -205,7 +205,8 @@ namespace hs_client_quad_upnp
             try
             {
                 // Repeat-one rewinds and replays in place and never goes to the playlist. Every
-                // other repeat mode hands over to playNextSong.
+                // other repeat mode hands over to playNextSong, and the player stops when nothing
+                // further plays (direct mode, or the end of the queue).
                 if (repeatState == REPEAT_STATE.REPEAT_ONE)
                 {
                     myMediaElement.Position = new TimeSpan(0);
@@ -213,7 +214,11 @@ namespace hs_client_quad_upnp
                     myMediaElement.Play();
                 }
                 else
+                {
                     playNextSong();
+                    if (directMode || !myUsePlaylist)
+                        stop();
+                }
             }
             catch (Exception er)
             {

@@ -893,6 +893,7 @@ namespace hs_client_quad_upnp
                 {
                     myHeaderText._text = audioPlayer.DisplayName(myDeviceList);
                     audioPlayer.refresh();
+                    onMuteChange(audioPlayer.isMuted);
                     if(myOnPlayerChange != null)
                     {
                         myOnPlayerChange(audioPlayer, audioPlayer.DisplayName(myDeviceList));
