@@ -135,6 +135,9 @@ namespace hs_client_quad_upnp
             // The container's children are written to mediaList first, since loadContent reads
             // them from there.
             myMediaServer.mediaList = myMediaServer.myCDS.BrowseContainer (lo);
+            // A given callback is raised once below, so loadContent raises no stored one then.
+            if (_onArchivChanged != null)
+              onArchivChanged = null;
             loadContent (myMediaServer, lo);
             if (_onArchivChanged != null)
             {
@@ -186,9 +189,10 @@ namespace hs_client_quad_upnp
         }
         if (myStackList != null && myStackList.Count > 0)
         {
-          // The root level is kept as current before clearStackList, which clears every entry
-          // still in the stack.
+          // The root level is taken out of the stack as current before clearStackList, which
+          // clears every entry still in the stack.
           myAudioList = myStackList [0];
+          myStackList.RemoveAt (0);
           clearStackList ();
         }
         if (_onArchivChanged != null)
@@ -291,8 +295,9 @@ namespace hs_client_quad_upnp
             if (lo is MediaItem)
             {
               CLog.logInfo ("PLAY FROM POSITION");
-              // Replays the whole parent folder starting at _pos instead of the single track.
-              lo = lo.MediaServer.myCDS.BrowseMediaObject (getParentObjectID ());
+              // Replays the whole folder of the current level starting at _pos instead of the
+              // single track.
+              lo = lo.MediaServer.myCDS.BrowseMediaObject (myAudioList.ParentObjectID);
               CAudioPlayer.setBase (lo, _pos);
             }
             else

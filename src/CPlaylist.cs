@@ -338,9 +338,9 @@ namespace hs_client_quad_upnp
                 lo = new CPlaylist (_xml.GetAttribute ("name"));
                 DateTime ldt = new DateTime ();
                 ldt = DateTime.Now;
-                // If parsing fails, TryParse sets ldt to DateTime.MinValue, not the Now assigned
-                // above.
-                DateTime.TryParse (_xml.GetAttribute ("date"), out ldt);
+                // A missing or unreadable date gives the current time, as assigned above.
+                if (!DateTime.TryParse (_xml.GetAttribute ("date"), out ldt))
+                  ldt = DateTime.Now;
                 lo.CreateDate = ldt;
                 lo.readXML (_xml);
                 myPlaylists.Add (lo);

@@ -147,12 +147,11 @@ namespace hs_client_quad_upnp
                                     myUsePseudo = Boolean.Parse(tmp);
                                     ContentDirectoryService.myUsePseudo = myUsePseudo;
                                 }
-                                // TryParse writes 0 to anzPlaylists when the attribute is missing
-                                // or not a number, so the default of 20 is not kept in that case
-                                // and MaxPlaylists becomes 0.
+                                // A missing or non-numeric attribute keeps the default of 20.
                                 tmp = reader.GetAttribute("max_playlists");
                                 int anzPlaylists = 20;
-                                int.TryParse(tmp, out anzPlaylists);
+                                if (!int.TryParse(tmp, out anzPlaylists))
+                                    anzPlaylists = 20;
                                 playlists.MaxPlaylists = anzPlaylists;
                                 break;
                             case "ico_header":
@@ -210,10 +209,8 @@ namespace hs_client_quad_upnp
                             case "popup_searchfunction":
                                 CPopupSearchFunction.loadXmlData(reader);
                                 break;
-                            // The popup is created only here; run() calls popupPlaylist.run()
-                            // without a null check, so design data without "popup_playlist" makes
-                            // run() throw and log, skipping the renderer callbacks registered
-                            // after it.
+                            // The popup is created only here; without "popup_playlist" in the
+                            // design data there is no playlist popup.
                             case "popup_playlist":
                                 popupPlaylist = new CPopupPlaylist();
                                 popupPlaylist.onDesignData(reader);
@@ -299,9 +296,7 @@ namespace hs_client_quad_upnp
                 writer.WriteEndDocument();
                 writer.Close();
 
-                // GetBuffer returns the whole internal buffer, which can be longer than the
-                // written bytes; the tail beyond mem.Length is zero-filled.
-                CQuadEnvironment._item.uploadUserDef(myId, mem.GetBuffer());
+                CQuadEnvironment._item.uploadUserDef(myId, mem.ToArray());
             }
             catch (Exception ex)
             {
@@ -345,13 +340,14 @@ namespace hs_client_quad_upnp
         }
 
         /// <summary>
-        /// Unlike onAddServer, this redraws directly without the dispatcher, and the server stays
-        /// in the device list.
+        /// Like onAddServer, this redraws through the dispatcher, and the server stays in the
+        /// device list.
         /// </summary>
         private void onRemoveServer(string _udn)
         {
             CLog.logInfo("UPnP onRemoveServer: " + _udn);
-            showTreeList();
+            CQuadEnvironment._item.mainCanvas.Dispatcher.Invoke(DispatcherPriority.Normal,
+                new DelegateShowTreeList(doShowTreeList));
         }
 
         /// <summary>
@@ -390,7 +386,8 @@ namespace hs_client_quad_upnp
                 popupConfig.run();
                 popupSearchFunction = new CPopupSearchFunction();
                 popupSearchFunction.run();
-                popupPlaylist.run();
+                if (popupPlaylist != null)
+                    popupPlaylist.run();
 
                 // These statics on the renderer view hold one callback each, so the latest
                 // instance to run receives all save, state and player events.

@@ -80,9 +80,9 @@ namespace hs_client_quad_upnp
         
         /// <summary>
         /// The reader must be on the parent element; reading stops at its end element. Only entries
-        /// of the given type are taken, as each quad saves the whole list. Missing attributes
-        /// become null. A missing or invalid "enabled" gives false, because TryParse
-        /// sets its output to false on failure.
+        /// of the given type are taken, as each quad saves the whole list. A missing display name or
+        /// room becomes blank, as in a new entry; other missing attributes become null. A missing
+        /// or invalid "enabled" gives false, because TryParse sets its output to false on failure.
         /// </summary>
         public void ReadXML(XmlReader _xml, DEVICE_TYPE _type)
         {
@@ -114,11 +114,11 @@ namespace hs_client_quad_upnp
                                     ri.Type = DEVICE_TYPE.dtRenderer;
                                 }
                                 ri.DeviceName = _xml.GetAttribute("name");
-                                ri.RoomName = _xml.GetAttribute("room");
+                                ri.RoomName = _xml.GetAttribute("room") ?? "";
                                 ri.UDN = _xml.GetAttribute("udn");
                                 bool.TryParse(_xml.GetAttribute("enabled"),out localEnabled);
                                 ri.Enabled = localEnabled;
-                                ri.DisplayName = _xml.GetAttribute("displayname");                                
+                                ri.DisplayName = _xml.GetAttribute("displayname") ?? "";                                
                                 if (ri.Type == _type)
                                     Append(ri);
                             }

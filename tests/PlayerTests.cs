@@ -64,6 +64,19 @@ namespace hs_client_quad_upnp.Tests
             Assert.Equal("2", media.NrTracks);
             Assert.Contains("First Album", media.CurrentURIMetaData);
             Assert.Equal(1u, avts.GetPositionInfo().Track);
+
+            // From a track row on, the folder of that track plays from that row.
+            ContentDirectoryService.myUsePseudo = true;
+            try
+            {
+                OpenFirstAlbum(1).playFromPosition(2);
+            }
+            finally
+            {
+                ContentDirectoryService.myUsePseudo = false;
+            }
+            Assert.Equal("2", avts.GetMediaInfo().NrTracks);
+            Assert.Equal(2u, avts.GetPositionInfo().Track);
         }
 
         [Fact]

@@ -178,7 +178,7 @@ namespace hs_client_quad_upnp.Tests
             Assert.Equal(2, playlists.Count());
             Assert.Equal(120, playlists.playlistAt(0).Count);
             Assert.Equal("T119", playlists.playlistAt(0).Items[119].Title);
-            Assert.Equal(DateTime.MinValue, playlists.playlistAt(0).CreateDate);
+            Assert.True(playlists.playlistAt(0).CreateDate > DateTime.Now.AddMinutes(-1));
             Assert.Equal(0, playlists.playlistAt(1).Count);
             reader.Read();
             Assert.Equal("after", reader.Name);

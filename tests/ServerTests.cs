@@ -66,6 +66,7 @@ namespace hs_client_quad_upnp.Tests
             nav.goTop(() => changes++);
             Assert.Equal(0, nav.getArchivLevel());
             Assert.Equal(1, changes);
+            Assert.Equal(new List<string> { "Alpha Band", "Beta Trio" }, Rows(nav));
 
             nav.run(myDevice.Server);
             Assert.Equal("folder.png", nav.getArchivList()[0].myIcon);
@@ -177,6 +178,14 @@ namespace hs_client_quad_upnp.Tests
             Assert.Equal("#upnp_player", read.RoomName(myDevice.Renderer));
             Assert.Equal(DEVICE_TYPE.dtRenderer, read.Items[1].Type);
             Assert.Equal(server.Description, read.Items[0].Description);
+
+            // An entry saved without a display name or room falls back like a new one.
+            read = new CUPnPDeviceList();
+            reader = XmlReader.Create(new StringReader("<devicelist><upnp_device type=\"server\" name=\"Alt\" udn=\"" + server.UDN + "\" enabled=\"True\"/></devicelist>"));
+            reader.MoveToContent();
+            read.ReadXML(reader, DEVICE_TYPE.dtServer);
+            Assert.Equal("Alt", read.DisplayName(server));
+            Assert.Equal("#upnp_server", read.RoomName(server));
         }
 
         [Fact]
