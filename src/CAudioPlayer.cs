@@ -173,14 +173,13 @@ namespace hs_client_quad_upnp
                 myOnSongChange = _onSongChange;
                 if (myOnSongChange != null)
                 {
-                    if (myPlayingSong != null)
+                    // A container set through callBase is sent as no song, like no object at all.
+                    if (myPlayingSong is MediaItem)
                     {
                         int pos = 0;
                         if (myUsePlaylist)
                             pos = playList.getAktPos();
 
-                        // These casts assume the current object is a MediaItem. A container set
-                        // through callBase would throw here, and the catch only logs it.
                         myOnSongChange.Invoke(((MediaItem)myPlayingSong).Artist, ((MediaItem)myPlayingSong).Album, ((MediaItem)myPlayingSong).Title, "", pos);
                     }
                     else

@@ -241,9 +241,12 @@ namespace hs_client_quad_upnp
             try
             {
                 // The retry counter is reset by onMediaOpened and callBase. A failed track moves
-                // on in the direction last used, so broken items are skipped.
+                // on in the direction last used, so broken items are skipped, until the retries
+                // are used up and the player stops.
                 tryNext--;
-                if(playDirNext)
+                if (tryNext <= 0)
+                    stop();
+                else if(playDirNext)
                     playNextSong();
                 else
                     playPreviousSong();
@@ -461,7 +464,7 @@ namespace hs_client_quad_upnp
                 else if (_position > 100.0)
                     _position = 100.0;
                 if(myMediaElement.NaturalDuration.HasTimeSpan)
-                    if (myMediaElement.Position.TotalSeconds > 0)
+                    if (myMediaElement.NaturalDuration.TimeSpan.TotalSeconds > 0)
                     {
                         // _position is a percentage of the track, cut down to whole seconds.
                         // Example: a 240 s track at 25.0 goes to 60 s.

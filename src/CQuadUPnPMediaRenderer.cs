@@ -418,16 +418,15 @@ namespace hs_client_quad_upnp
                                 break;
                             case "img_cover":
                                 int _tmp = 0;
-                                // A missing or invalid attribute sets the value to 0 through
-                                // TryParse. It does not keep the default.
-                                int.TryParse(reader.GetAttribute("left"), out _tmp);
-                                myCoverLeft = _tmp;
-                                int.TryParse(reader.GetAttribute("top"), out _tmp);
-                                myCoverTop = _tmp;
-                                int.TryParse(reader.GetAttribute("height"), out _tmp);
-                                myCoverHeight = _tmp;
-                                int.TryParse(reader.GetAttribute("width"), out _tmp);
-                                myCoverWidth = _tmp;
+                                // A missing or invalid attribute keeps the default.
+                                if (int.TryParse(reader.GetAttribute("left"), out _tmp))
+                                    myCoverLeft = _tmp;
+                                if (int.TryParse(reader.GetAttribute("top"), out _tmp))
+                                    myCoverTop = _tmp;
+                                if (int.TryParse(reader.GetAttribute("height"), out _tmp))
+                                    myCoverHeight = _tmp;
+                                if (int.TryParse(reader.GetAttribute("width"), out _tmp))
+                                    myCoverWidth = _tmp;
                                 break;
                             case "txt_artist":
                                 dataTextArtist = new CTextData(reader);
@@ -640,9 +639,7 @@ namespace hs_client_quad_upnp
                 writer.WriteEndElement();
                 writer.WriteEndDocument();
                 writer.Close();
-                // GetBuffer returns the whole internal buffer, which can be longer than the
-                // written length, so the uploaded bytes may include trailing zero bytes.
-                CQuadEnvironment._item.uploadUserDef(myId, _str.GetBuffer());
+                CQuadEnvironment._item.uploadUserDef(myId, _str.ToArray());
             }
             catch (Exception _ex)
             {
@@ -680,7 +677,8 @@ namespace hs_client_quad_upnp
             textEdit.run();
 
             // init 
-            myControlPoint.myOnSearchRendererComplete = onSearchRendererComplete;
+            // Renderers found are added to the player list on the UI thread, where it is read.
+            myControlPoint.myOnSearchRendererComplete = () => CQuadEnvironment._item.mainCanvas.Dispatcher.Invoke(DispatcherPriority.Normal, new DelegateOnDeviceUpdate(onSearchRendererComplete));
             myControlPoint.myOnRendererRemove = onRemoveRenderer;
             myControlPoint.FindRendererAsync();
 
@@ -918,6 +916,7 @@ namespace hs_client_quad_upnp
                 if (myCoverCanvas != null)
                 {
                     myCoverCanvas.Children.Remove(myCoverImage);
+                    myDisplay.Children.Remove(myCoverCanvas);
                     myCoverCanvas = null;
                 }
                 if (myIcoBg != null)
@@ -1643,8 +1642,9 @@ namespace hs_client_quad_upnp
         private void onSearchRendererComplete()
         {
             // Add and remove callbacks are attached only after the initial list is read, so
-            // renderers found during the search are not added twice.
-            myControlPoint.myOnRendererAdd = onAddRenderer;
+            // renderers found during the search are not added twice. A renderer found later is
+            // added on the UI thread too.
+            myControlPoint.myOnRendererAdd = _udn => CQuadEnvironment._item.mainCanvas.Dispatcher.Invoke(DispatcherPriority.Normal, new DelegateOnDeviceAdd(onAddRenderer), _udn);
             myControlPoint.myOnRendererRemove = onRemoveRenderer;
 
             foreach (var _renderer in myControlPoint.myRendererList)

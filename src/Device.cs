@@ -607,12 +607,12 @@ namespace hs_client_quad_upnp
             {
                 if (_mi.url == m.url) return;
             }
-            // Eviction happens only when more than 100 entries are held, so the list can reach 101
-            // entries. The oldest goes first.
-            if (Items.Count > 100) Items.RemoveAt(0);
+            // At most 100 entries are held, one for each slot; the oldest goes first.
+            if (Items.Count >= 100) Items.RemoveAt(0);
             Items.Add(_mi);
             cnt++;
-            // Slot numbers wrap to 0 after 99, so cover file names repeat after 100 new tracks.
+            // Slot numbers wrap to 0 after 99, so a new entry takes the cover file of the one
+            // evicted.
             if (cnt == 100) cnt = 0;
         }
 
@@ -817,6 +817,8 @@ namespace hs_client_quad_upnp
             // download the mp3
             try
             {
+                // The previous download is removed, so a failed one is not analysed as this track.
+                File.Delete(load_path);
                 if (loadMP3request != null)
                 {
                     loadMP3request.Abort();
@@ -850,13 +852,12 @@ namespace hs_client_quad_upnp
             }
             finally
             {
-                // stream and rsp are null if the request or response failed. The resulting
-                // exception is caught and logged here.
+                // stream and rsp are null if the request or response failed.
                 try
                 {
-                    stream.Close();
-                    stream.Dispose();
-                    rsp.Close();
+                    stream?.Close();
+                    stream?.Dispose();
+                    rsp?.Close();
                 }
                 catch (Exception e)
                 {

@@ -199,6 +199,12 @@ namespace hs_client_quad_upnp.Tests
             info = null;
             reader.AnalyseURL(track.URI());
             Assert.Equal("Morning Song", info.title);
+
+            // A track that can't be downloaded gets no tags of the track before it.
+            done.Reset();
+            reader.AnalyseURL(track.URI() + "0");
+            Assert.True(done.WaitOne(10000));
+            Assert.Equal(new[] { "", "", "" }, new[] { info.artist, info.title, info.cover });
         }
     }
 }

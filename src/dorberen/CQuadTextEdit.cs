@@ -116,13 +116,14 @@ namespace dorberen {
 
     /// <summary>
     /// Call only after run, because the header and field are dereferenced without null checks. The
-    /// value is kept so cancel can return it unchanged.
+    /// field starts with the value, which is also kept so cancel can return it unchanged.
     /// </summary>
     public void edit(string _title, string _hint, string _caption, string _edit) {
       myText = _edit;
       popupMainHeader._title = _title;
       popupMainHeader._hint = _hint;
       fldEditString._caption = _caption;
+      fldEditString._value = _edit;
       show();
     }
 
