@@ -71,9 +71,8 @@ namespace hs_client_quad_upnp
         {
           while (myStackList.Count > 0)
           {
-            CAudioList tv = myStackList [0];
             // clear() nulls each level's list, so clearing the stack disposes every stored level.
-            tv.clear ();
+            myStackList [0].clear ();
             myStackList.RemoveAt (0);
           }
         }

@@ -404,8 +404,7 @@ namespace hs_client_quad_upnp
                 myMediaElement.Stop();
                 playDirNext = true;
                 setPlayState(PLAY_STATE.psPlaying);
-                Uri myUri = new Uri(_uri);
-                myMediaElement.Source = myUri;
+                myMediaElement.Source = new Uri(_uri);
 
                 // This already runs on the element's dispatcher through loadAudio, so this Invoke
                 // runs Play directly.

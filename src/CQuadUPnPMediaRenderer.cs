@@ -2065,7 +2065,7 @@ namespace hs_client_quad_upnp
                     // Example: from 100, to 300 and a click at x = 150 gives 50/200*100 = 25
                     // percent. Clicks outside the range clamp to 0 or 100, so the division runs
                     // only when to > from.
-                    _percent = ((double)(_x - dataPositionSliderAreaFrom) / (double)_total) * 100.0;
+                    _percent = ((double)(_x - dataPositionSliderAreaFrom) / _total) * 100.0;
                 }
 
                 audioPlayer.setPosition(_percent);

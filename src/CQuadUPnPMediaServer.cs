@@ -327,7 +327,7 @@ namespace hs_client_quad_upnp
             foreach (UPnPMediaServer server in myControlPoint.myServerList)
             {
                 CLog.logInfo("(!) UPnP ControlPoint Server: " + server.Name);
-                CQuadUPnPMediaRenderer.myDeviceList.Append((UPnPAVDevice)server, DEVICE_TYPE.dtServer);
+                CQuadUPnPMediaRenderer.myDeviceList.Append(server, DEVICE_TYPE.dtServer);
             }
 
             // Add and remove handlers are hooked only after the first search, so servers found
@@ -362,7 +362,7 @@ namespace hs_client_quad_upnp
                 if (server.UDN == _udn)
                 {
                     CLog.logInfo("UPNP: Add Server: " + _udn);
-                    CQuadUPnPMediaRenderer.myDeviceList.Append((UPnPAVDevice)server, DEVICE_TYPE.dtServer);
+                    CQuadUPnPMediaRenderer.myDeviceList.Append(server, DEVICE_TYPE.dtServer);
                     CQuadEnvironment._item.mainCanvas.Dispatcher.Invoke(DispatcherPriority.Normal,
                         new DelegateShowTreeList(doShowTreeList));
                 }
@@ -733,7 +733,7 @@ namespace hs_client_quad_upnp
                 myVisibleServerCount = 0;
                 foreach (UPnPMediaServer server in myControlPoint.myServerList)
                 {
-                    if (CQuadUPnPMediaRenderer.myDeviceList.IsEnabled((UPnPAVDevice)server))
+                    if (CQuadUPnPMediaRenderer.myDeviceList.IsEnabled(server))
                     {
                         dataItem = new CListeDataItem();
                         dataItem.myText1 = CQuadUPnPMediaRenderer.myDeviceList.RoomName(server);
@@ -939,7 +939,7 @@ namespace hs_client_quad_upnp
                     int i = 0;
                     foreach (UPnPMediaServer server in myControlPoint.myServerList)
                     {
-                        if (CQuadUPnPMediaRenderer.myDeviceList.IsEnabled((UPnPAVDevice)server))
+                        if (CQuadUPnPMediaRenderer.myDeviceList.IsEnabled(server))
                             serverIndex++;
                         // The check runs even when the current server is disabled; this does not
                         // give a false match because serverIndex only reaches _clickLine on an
