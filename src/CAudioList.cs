@@ -339,7 +339,7 @@ namespace hs_client_quad_upnp
     public List<CListeDataItem> getCompleteList (bool _showNumber)
     {
       myHasMediaItems = false;
-      List<CListeDataItem> luTextHash = new List<CListeDataItem> ();
+      List<CListeDataItem> dataList = new List<CListeDataItem> ();
       try
       {
         if (songList != null)
@@ -428,7 +428,7 @@ namespace hs_client_quad_upnp
               lcdi.myText1 = path;
               lcdi.myText2 = lo.Title;
             }
-            luTextHash.Add (lcdi);
+            dataList.Add (lcdi);
           }
         }
       }
@@ -436,7 +436,7 @@ namespace hs_client_quad_upnp
       {
         CLog.logError (e.ToString());
       }
-      return luTextHash;
+      return dataList;
     }
 
     /// <summary>
