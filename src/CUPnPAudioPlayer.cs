@@ -4,6 +4,7 @@ using System.Net;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Threading;
+using QC.Common;
 
 namespace hs_client_quad_upnp
 {
@@ -152,7 +153,7 @@ namespace hs_client_quad_upnp
                             case 1:
                                 playNextSong();
                                 break;
-                            case 2:
+                            case REPEAT_STATE.REPEAT_ONE:
                                 myRenderer.myAVTS.Play();
                                 break;
                             default:
@@ -251,7 +252,7 @@ namespace hs_client_quad_upnp
                         break;
                     case PLAY_MODE.pmRepeatOne:
                         isShuffle = false;
-                        repeatState = 2;
+                        repeatState = REPEAT_STATE.REPEAT_ONE;
                         break;
                     case PLAY_MODE.pmRandom:
                         isShuffle = true;
@@ -847,7 +848,7 @@ namespace hs_client_quad_upnp
                         mode = PLAY_MODE.pmRepeatAll;
                     }
                     break;
-                case 2:
+                case REPEAT_STATE.REPEAT_ONE:
                     mode = PLAY_MODE.pmRepeatOne;
                     break;
                 default:
